@@ -74,14 +74,7 @@ namespace WebCamLogger
                     {
                         DateTime dt;
                         if (DateTime.TryParse((string)value, out dt))
-                        {
-                            _host.ContentAvailable(
-                                _parentId,
-                                true,
-                                true,
-                                _snapshotItems.Where(e => DateTime.Parse(e.DisplayName) <= dt)
-                                .ToArray());
-                        }
+                            ListFiltering(dt);
                         else
                             _log.ErrorFormat("Unable to parse '{0}'.", (string)value);
                     }
