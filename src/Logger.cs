@@ -41,9 +41,8 @@ namespace WebCamLogger
             _host.OnStatusChanged(true);
             _snapshotItems = new ObservableCollection<MediaContent>();
 
-            // The pattern "*.png*" also matches names that only contain ".png" followed by more
-            // text; OnCreated still requires the snapshot name prefix.
-            WatcherStart(SnapshotDirectory, "*.png*");
+            // OnCreated still requires the snapshot name prefix.
+            WatcherStart(SnapshotDirectory, "*.png");
         }
 
         public void Close()
@@ -139,14 +138,12 @@ namespace WebCamLogger
             if (_snapshotItems.Count == 0 && Directory.Exists(filePath))
             {
                 var directoryInfo = new DirectoryInfo(filePath);
-                var files = directoryInfo.GetFiles("*.png", SearchOption.TopDirectoryOnly);
+                // Oldest first, so that trimming from index 0 drops the oldest.
+                var files = directoryInfo.GetFiles("*.png", SearchOption.TopDirectoryOnly).OrderBy(f => f.CreationTime);
                 foreach (var file in files)
                 {
                     if (file.Name.StartsWith("Elvis3-WebCam-Snapshot"))
                     {
-                        // Existing files are dated by CreationTime, while files seen by the
-                        // watcher are dated by LastWriteTime, so the same file can get different
-                        // names by path.
                         var fileDate = file.CreationTime.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                         var snapshotContent = new MediaContent(fileDate, parentId, false, fileDate);
                         snapshotContent.MetaInfo["ImageUri"] = (new Uri(file.FullName)).ToString();
@@ -199,18 +196,14 @@ namespace WebCamLogger
             if (_snapshotItems != null && MaximumItems > 0)
             {
                 // Example: with 12 items and MaximumItems 10, total is 2 and the two items at
-                // index 0 and 1 are removed, which are the earliest added, not necessarily the
-                // oldest by date.
+                // index 0 and 1 are removed: the folder is read oldest first and new files are
+                // added after it, so these are the oldest.
                 var total = _snapshotItems.Count - MaximumItems;
                 if (total > 0)
                 {
                     for (var i = 0; i < total; i++)
                     {
-                        // The path is rebuilt from the parsed display name through the same naming
-                        // pattern used when saving, so deletion only hits a file whose name
-                        // matches that timestamp to the second and the current JpegUri host;
-                        // otherwise DeletePngFile just logs a warning.
-                        var filePath = PictureSavePath(DateTime.Parse(_snapshotItems[0].DisplayName));
+                        var filePath = new Uri(_snapshotItems[0].MetaInfo["ImageUri"]).LocalPath;
                         _snapshotItems.RemoveAt(0);
 
                         // The short pause gives the file system time before the delete.
@@ -291,7 +284,7 @@ namespace WebCamLogger
             // are ignored.
             if (fileInfo.Name.StartsWith("Elvis3-WebCam-Snapshot"))
             {
-                var fileDate = fileInfo.LastWriteTime.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                var fileDate = fileInfo.CreationTime.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                 var snapshotContent = new MediaContent(fileDate, _parentId, false, fileDate);
                 snapshotContent.MetaInfo["ImageUri"] = (new Uri(fileInfo.FullName)).ToString();
                 // Contains relies on MediaContent equality, so a second Created event for the same
@@ -315,6 +308,14 @@ namespace WebCamLogger
         /// </summary>
         private void OnDeleted(object source, FileSystemEventArgs e)
         {
+            var imageUri = (new Uri(new FileInfo(e.FullPath).FullName)).ToString();
+            var snapshotContent = _snapshotItems.FirstOrDefault(p => p.MetaInfo["ImageUri"] == imageUri);
+            // Nothing is sent when no item stands for the file, as after trimming.
+            if (_snapshotItems.Remove(snapshotContent))
+            {
+                _log.InfoFormat("ContentAvailable({0}, {1} items)", _parentId, _snapshotItems.Count);
+                _host.ContentAvailable(_parentId, true, true, _snapshotItems.OrderByDescending(p => p.DisplayName).ToArray());
+            }
         }
 
         private void TakeSnapshot()

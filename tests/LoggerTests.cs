@@ -91,6 +91,27 @@ public class LoggerTests : IDisposable
     }
 
     [Fact]
+    public void ListIsTrimmedToMaximumItemsOldestFirst()
+    {
+        var paths = new[] { 5, 1, 9, 3, 7, 2 }.ToDictionary(second => second, second => MakeSnapshot(second));
+        _logger.MaximumItems = 3;
+        OpenAndList();
+        Assert.Equal(new[] { "2026/01/01 10:00:09", "2026/01/01 10:00:07", "2026/01/01 10:00:05" }, _host.LastNames);
+        Assert.Equal(new[] { 5, 7, 9 }, paths.Where(p => File.Exists(p.Value)).Select(p => p.Key).OrderBy(s => s));
+    }
+
+    [Fact]
+    public void DeletedSnapshotFileLeavesList()
+    {
+        var deleted = MakeSnapshot(1);
+        MakeSnapshot(2);
+        OpenAndList();
+        File.Delete(deleted);
+        Assert.True(WaitFor(() => _host.Last.Length == 1));
+        Assert.Equal(new[] { "2026/01/01 10:00:02" }, _host.LastNames);
+    }
+
+    [Fact]
     public void SnapshotDownloadsCameraPictureWithCredentials()
     {
         var tcp = new TcpListener(IPAddress.Loopback, 0);
