@@ -19,6 +19,8 @@ namespace WebCamLogger
         private ObservableCollection<MediaContent> _snapshotItems;
         private FileSystemWatcher _watcher;
         private DateTime _dateTime;
+        // Watcher events arrive on pool threads; the list is read and changed only under this lock.
+        private readonly object _snapshotItemsLock = new object();
 
         private static readonly Regex NonAlphaNumericSequence = new Regex(@"[^a-zA-Z0-9]+");
 
@@ -67,32 +69,35 @@ namespace WebCamLogger
             if (!string.IsNullOrEmpty(address) &&
                 (address.ToLower().Equals("filter")))
             {
-                try
+                lock (_snapshotItemsLock)
                 {
-                    if (!String.IsNullOrEmpty((string)value))
+                    try
                     {
-                        DateTime dt;
-                        if (DateTime.TryParse((string)value, out dt))
-                            ListFiltering(dt);
+                        if (!String.IsNullOrEmpty((string)value))
+                        {
+                            DateTime dt;
+                            if (DateTime.TryParse((string)value, out dt))
+                                ListFiltering(dt);
+                            else
+                                _log.ErrorFormat("Unable to parse '{0}'.", (string)value);
+                        }
                         else
-                            _log.ErrorFormat("Unable to parse '{0}'.", (string)value);
-                    }
-                    else
-                    {
-                        // An empty filter value shows the full list again, newest first.
-                        _host.ContentAvailable(
-                            _parentId,
-                            true,
-                            true,
-                            _snapshotItems.OrderByDescending(e => e.DisplayName).ToArray());
-                    }
+                        {
+                            // An empty filter value shows the full list again, newest first.
+                            _host.ContentAvailable(
+                                _parentId,
+                                true,
+                                true,
+                                _snapshotItems.OrderByDescending(e => e.DisplayName).ToArray());
+                        }
 
-                }
-                catch (Exception ex)
-                {
-                    _log.WarnFormat("WriteValue Error({0}, {1}) : {2}.",
-                       address, value, ex);
-                    throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.WarnFormat("WriteValue Error({0}, {1}) : {2}.",
+                           address, value, ex);
+                        throw;
+                    }
                 }
             }
         }
@@ -106,7 +111,8 @@ namespace WebCamLogger
             // Folders are never returned; items are sent only when they are requested.
             if (includeItems)
             {
-                InitialElvisCamFile(parentId, SnapshotDirectory);
+                lock (_snapshotItemsLock)
+                    InitialElvisCamFile(parentId, SnapshotDirectory);
             }
         }
 
@@ -262,15 +268,18 @@ namespace WebCamLogger
 
         private void OnProcess(object source, FileSystemEventArgs e)
         {
-            if (e.ChangeType == WatcherChangeTypes.Created)
+            lock (_snapshotItemsLock)
             {
-                OnCreated(source, e);
-                return;
-            }
-            if (e.ChangeType == WatcherChangeTypes.Deleted)
-            {
-                OnDeleted(source, e);
-                return;
+                if (e.ChangeType == WatcherChangeTypes.Created)
+                {
+                    OnCreated(source, e);
+                    return;
+                }
+                if (e.ChangeType == WatcherChangeTypes.Deleted)
+                {
+                    OnDeleted(source, e);
+                    return;
+                }
             }
         }
 

@@ -98,6 +98,20 @@ public class LoggerTests : IDisposable
         OpenAndList();
         Assert.Equal(new[] { "2026/01/01 10:00:09", "2026/01/01 10:00:07", "2026/01/01 10:00:05" }, _host.LastNames);
         Assert.Equal(new[] { 5, 7, 9 }, paths.Where(p => File.Exists(p.Value)).Select(p => p.Key).OrderBy(s => s));
+
+        // A snapshot made while a long list is trimmed is added after the trimming, so only the oldest go.
+        _logger.Close();
+        foreach (var second in Enumerable.Range(10, 40))
+            paths[second] = MakeSnapshot(second);
+        var logger = new Logger { SnapshotDirectory = _folder, MaximumItems = 20 };
+        logger.Open(_host, null);
+        var maker = new Thread(() => { Thread.Sleep(500); paths[59] = MakeSnapshot(59); });
+        maker.Start();
+        logger.GetContent("root", false, true);
+        maker.Join();
+        Assert.True(WaitFor(() => _host.Last.Length == 20 && _host.LastNames[0] == "2026/01/01 10:00:59"));
+        Assert.Equal(Enumerable.Range(31, 19).Concat(new[] { 59 }), paths.Where(p => File.Exists(p.Value)).Select(p => p.Key).OrderBy(s => s));
+        logger.Close();
     }
 
     [Fact]
