@@ -338,8 +338,7 @@ namespace WebCamLogger
                     if (!string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password))
                         client.Credentials = new NetworkCredential(Username, Password);
                     // The system default proxy is used for the camera request.
-                    WebProxy proxy = WebProxy.GetDefaultProxy();
-                    client.Proxy = proxy;
+                    client.Proxy = WebProxy.GetDefaultProxy();
                     // The download is saved straight into the snapshot folder, where the watcher
                     // picks it up and adds it to the list.
                     client.DownloadFile(new Uri(JpegUri), PictureSavePath(DateTime.Now));
