@@ -79,7 +79,7 @@ namespace WebCamLogger
                             if (DateTime.TryParse((string)value, out dt))
                                 ListFiltering(dt);
                             else
-                                _log.ErrorFormat("Unable to parse '{0}'.", (string)value);
+                                _log.ErrorFormat("Unable to parse '{0}'.", value);
                         }
                         else
                         {
